@@ -1,9 +1,14 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Beltaro.Erp.Auxiliares.Stubs;
 using Xunit;
 
 namespace Beltaro.Erp.Auxiliares.Tests;
 
 public class AuxiliaresTestes
 {
+    static readonly string Conexao = $"Server=127.0.0.1,{SqlServer.Iniciar(0, Path.GetTempFileName())};User Id=sa;Password=x";
     readonly Auxiliares auxiliares = new Auxiliares();
 
     [Fact]
@@ -22,5 +27,15 @@ public class AuxiliaresTestes
     public void DescompactaLeGzipDeOutroPrograma()
     {
         Assert.Equal("olá", auxiliares.Descompacta("H4sIAAAAAAAAA8vPObwQAP4dykIEAAAA"));
+    }
+
+    [Fact]
+    public async Task ExecutarScriptAsyncCsvEscreveOResultado()
+    {
+        var csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "pessoas.csv");
+        Assert.True(await auxiliares.ExecutarScriptAsync(Conexao,
+            "CREATE TABLE pessoas (id INTEGER, nome TEXT); INSERT INTO pessoas VALUES (1, 'José'), (2, NULL);"));
+        Assert.True(await auxiliares.ExecutarScriptAsyncCsv(Conexao, "SELECT id, nome FROM pessoas ORDER BY id", csv));
+        Assert.Equal(new[] { "id;nome", "1;José", "2;" }, File.ReadAllLines(csv));
     }
 }
