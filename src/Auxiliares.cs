@@ -49,8 +49,7 @@ public class Auxiliares
         using var command = new SqlCommand(script, connection);
         try
         {
-            _ = ExecutarScriptAsync(connectionString, script);
-            return true;
+            return ExecutarScriptAsync(connectionString, script).Result;
         }
         catch (Exception e)
         {
@@ -64,8 +63,7 @@ public class Auxiliares
         using var command = new SqlCommand(script, connection);
         try
         {
-            _ = ExecutarScriptAsyncCsv(connectionString, script, csvFilePath);
-            return true;
+            return ExecutarScriptAsyncCsv(connectionString, script, csvFilePath).Result;
         }
         catch (Exception e)
         {

@@ -38,4 +38,18 @@ public class AuxiliaresTestes
         Assert.True(await auxiliares.ExecutarScriptAsyncCsv(Conexao, "SELECT id, nome FROM pessoas ORDER BY id", csv));
         Assert.Equal(new[] { "id;nome", "1;José", "2;" }, File.ReadAllLines(csv));
     }
+
+    [Fact]
+    public void ExecutarScriptDevolveFalsoParaScriptInvalido()
+    {
+        Assert.False(auxiliares.ExecutarScript(Conexao, "SELEC nada"));
+    }
+
+    [Fact]
+    public void ExecutarScriptCsvTerminaAntesDeDevolver()
+    {
+        var csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+        Assert.True(auxiliares.ExecutarScriptCsv(Conexao, "SELECT 1 AS a, 'é' AS b", csv));
+        Assert.Equal(new[] { "a;b", "1;é" }, File.ReadAllLines(csv));
+    }
 }
