@@ -109,7 +109,7 @@ public class Auxiliares
             // Escreve o cabeçalho do CSV
             for (int i = 0; i < reader.FieldCount; i++)
             {
-                writer.Write(reader.GetName(i));
+                writer.Write(CampoCsv(reader.GetName(i)));
                 if (i < reader.FieldCount - 1)
                 {
                     writer.Write(";");
@@ -123,7 +123,7 @@ public class Auxiliares
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
                     var value = reader[i].ToString();
-                    writer.Write(value);
+                    writer.Write(CampoCsv(value));
                     if (i < reader.FieldCount - 1)
                     {
                         writer.Write(";");
@@ -141,4 +141,9 @@ public class Auxiliares
         }
     }
 
+    // Entre aspas (dobradas por dentro) quando o campo tem ';', aspas ou quebra de linha
+    static string CampoCsv(string valor)
+    {
+        return valor.IndexOfAny(new[] { ';', '"', '\r', '\n' }) < 0 ? valor : '"' + valor.Replace("\"", "\"\"") + '"';
+    }
 }

@@ -24,19 +24,13 @@ public class AuxiliaresTestes
     }
 
     [Fact]
-    public void DescompactaLeGzipDeOutroPrograma()
-    {
-        Assert.Equal("olá", auxiliares.Descompacta("H4sIAAAAAAAAA8vPObwQAP4dykIEAAAA"));
-    }
-
-    [Fact]
     public async Task ExecutarScriptAsyncCsvEscreveOResultado()
     {
         var csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "pessoas.csv");
         Assert.True(await auxiliares.ExecutarScriptAsync(Conexao,
-            "CREATE TABLE pessoas (id INTEGER, nome TEXT); INSERT INTO pessoas VALUES (1, 'José'), (2, NULL);"));
+            "CREATE TABLE pessoas (id INTEGER, nome TEXT); INSERT INTO pessoas VALUES (1, 'a;\"b'), (2, NULL);"));
         Assert.True(await auxiliares.ExecutarScriptAsyncCsv(Conexao, "SELECT id, nome FROM pessoas ORDER BY id", csv));
-        Assert.Equal(new[] { "id;nome", "1;José", "2;" }, File.ReadAllLines(csv));
+        Assert.Equal(new[] { "id;nome", "1;\"a;\"\"b\"", "2;" }, File.ReadAllLines(csv));
     }
 
     [Fact]

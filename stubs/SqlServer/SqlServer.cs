@@ -79,8 +79,7 @@ public static class SqlServer
                     w.Write((byte)leitor.GetName(i).Length);
                     w.Write(Encoding.Unicode.GetBytes(leitor.GetName(i)));
                 }
-                long linhas = 0;
-                for (; leitor.Read(); linhas++)
+                while (leitor.Read())
                 {
                     w.Write((byte)0xD1);
                     for (int i = 0; i < leitor.FieldCount; i++)
@@ -90,7 +89,7 @@ public static class SqlServer
                         w.Write(valor ?? new byte[0]);
                     }
                 }
-                Done(w, 0x11, linhas);
+                Done(w, 1, 0);
             }
             Done(w, 0x10, leitor.RecordsAffected);
         }
