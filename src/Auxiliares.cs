@@ -32,15 +32,12 @@ public class Auxiliares
 
     public string Descompacta(string binario)
     {
-        string tosend = string.Empty;
         using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(binario)))
         using (GZipStream zip = new GZipStream(ms, CompressionMode.Decompress))
         using (StreamReader sr = new StreamReader(zip))
         {
-            tosend = sr.ReadToEnd();
+            return sr.ReadToEnd();
         }
-
-        return tosend;
     }
 
     public bool ExecutarScript(string connectionString, string script)
